@@ -1,0 +1,58 @@
+using System;
+using System.ServiceProcess;
+
+namespace CysaVik
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main()
+        {
+            ServiceBase[] ServicesToRun = new ServiceBase[] { new ipccoutput() };
+            // An interactive or debugger run is treated as a console app that logs to a file,
+            // since ServiceBase.Run only works under the service control manager.
+            if (Environment.UserInteractive || System.Diagnostics.Debugger.IsAttached)
+            {
+                CysaVik.Logger.Destination = LogDestination.File;
+                Run(ServicesToRun);
+            }
+            else
+            {
+                ServiceBase.Run(ServicesToRun);
+            }
+        }
+
+        static void Run(ServiceBase[] servicesToRun)
+        {
+            var ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            Logger.DoLog("", "Sveiki!");
+            Logger.DoLog("", "DRABEBEXOutput v" + ver);
+            Logger.DoLog("", "");
+            // OnStart and OnStop are protected, so reflection is used to call them on the service
+            // instance.
+            var m = typeof(ServiceBase).GetMethod("OnStart", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Logger.DoLog("", "Startuojamas servisas... ");
+            m.Invoke(servicesToRun[0], new object[] { new string[] { } });
+            Logger.DoLog("", "OK");
+
+            // Loop until "q" is entered
+            string res;
+            do
+            {
+                res = Console.ReadLine();
+            } while (res != "q");
+
+            // Stop services
+            var m2 = typeof(ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Logger.DoLog("", "Stabdomas servisas... ");
+            m2.Invoke(servicesToRun[0], null);
+            Logger.DoLog("", "OK");
+
+            Logger.DoLog("", "Darbas baigtas.");
+            // Keeps the console window open after shutdown until a key is pressed.
+            Console.ReadKey();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SP13RemoteControl
+{
+    class Globals
+    {
+        public static MainWindow main;
+    }
+}

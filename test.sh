@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds every project of the solution and runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$(mktemp -d)}"
+dotnet test CysaVik.slnx "$@"

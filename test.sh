@@ -3,4 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$(mktemp -d)}"
+export MONO_IOMAP=all
 dotnet test CysaVik.slnx "$@"

@@ -124,7 +124,12 @@ namespace SP13RemoteControl
 
         private void btnArmDisarm_Click(object sender, RoutedEventArgs e)
         {
-            
+            RunSP13RemoteControl.SendStringPacket("ARM_DISARM", "");
+        }
+
+        private void btnFireReset_Click(object sender, RoutedEventArgs e)
+        {
+            RunSP13RemoteControl.SendStringPacket("FIRE_RESET", "");
         }
 
         private void btnRefresh_Click(object sender, RoutedEventArgs e)
@@ -198,10 +203,12 @@ namespace SP13RemoteControl
 
         private void OnChecked(object sender, RoutedEventArgs e)
         {
+            changedControlValues = true;
         }
 
         private void OnUnchecked(object sender, RoutedEventArgs e)
         {
+            changedControlValues = true;
         }
 
         public bool getChangedControlValues { get { return changedControlValues; } }

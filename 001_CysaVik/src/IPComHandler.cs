@@ -359,6 +359,8 @@ namespace CysaVik
                         packet = codec.ExtractPacket(FFullMessage, FFullMessageLen, ref readFrom, 0x86EA070D);
                         if (String.IsNullOrEmpty(packet))
                             break;
+                        // The framing pads the text with spaces to whole 4-byte words.
+                        packet = packet.TrimEnd(' ');
 
                         if (packet.StartsWith("LOGIN:"))
                             DoLogin();

@@ -52,6 +52,11 @@ namespace CysaVik
             IPComControlHandler.OnResume += IPComControlHandler_OnResume;
             IPComControlHandler.Start();
 
+            // Subscribed whatever the setting, since a later SET_SETTINGS may start IPComHandler.
+            IPComHandler.OnEvent += IPComHandler_OnEvent;
+            IPComHandler.OnPing += IPComHandler_OnPing;
+            IPComHandler.OnSignal += IPComHandler_OnSignal;
+
             if (Settings.LocalOutputEnabled)
             {
                 if (Settings.EnableLocalCom)
@@ -71,9 +76,6 @@ namespace CysaVik
                     DatabaseHandler.Start();
                 }
 
-                IPComHandler.OnEvent += IPComHandler_OnEvent;
-                IPComHandler.OnPing += IPComHandler_OnPing;
-                IPComHandler.OnSignal += IPComHandler_OnSignal;
                 IPComHandler.Start();
             }
 

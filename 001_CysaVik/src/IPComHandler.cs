@@ -468,8 +468,9 @@ namespace CysaVik
                     FClient.Close();
 
                 FClient = null;
-                FCondition.Set();
             }
+            // Wakes the worker from its 10-second wait, connected or not, so Join returns promptly.
+            FCondition.Set();
 
             if (FTcpWorker != null && FTcpWorker.IsAlive)
                 FTcpWorker.Join();

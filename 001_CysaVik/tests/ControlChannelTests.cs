@@ -8,6 +8,8 @@ namespace CysaVik.Tests
         public void SetSettingsThenGetSettingsAndStatus()
         {
             int closedPort = ServiceHost.FreePort();
+            Logger.Destination = LogDestination.None;
+            Settings.Set("Active=No");
             using (new ServiceHost())
             using (var client = ServiceHost.Connect(out string greeting))
             {

@@ -18,19 +18,11 @@ namespace CysaVik.Tests
             Settings.LocalComHeartBeatEnabled = false;
         }
 
-        static string SerialStub()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "stubs", "serial", "serial");
-        }
-
         [Fact]
         public void MessageComesOutOnTheOtherEndOfThePty()
         {
             string dir = Path.Combine(Path.GetTempPath(), "cysavik-pty-" + Guid.NewGuid().ToString("N"));
-            using (var pair = Process.Start(new ProcessStartInfo(SerialStub(), "pair " + dir) { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var pair = Process.Start(new ProcessStartInfo(ServiceHost.Stub("serial/serial"), "pair " + dir) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 try
                 {

@@ -73,6 +73,30 @@ namespace CysaVik.Tests
             return port;
         }
 
+        public static bool PortIsFree(int APort)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", APort).Close();
+                return false;
+            }
+            catch (SocketException)
+            {
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The path of a stand-in under the repository's stubs folder.
+        /// </summary>
+        public static string Stub(string APath)
+        {
+            var dir = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!System.IO.Directory.Exists(System.IO.Path.Combine(dir.FullName, "stubs")))
+                dir = dir.Parent;
+            return System.IO.Path.Combine(dir.FullName, "stubs", APath);
+        }
+
         /// <summary>
         /// Polls ACondition for up to ASeconds.
         /// </summary>

@@ -1,78 +1,80 @@
 using System;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
 namespace CysaVik.Tests
 {
-    public class EventPathTests
+    /// <summary>
+    /// Each test starts the service with no output active, then activates it over the control
+    /// channel, as the configurator does, with a test IPCom server and a test receiver.
+    /// </summary>
+    public class EventPathTests : IDisposable
     {
+        const string Event = "EVT:1:3:1:1130:1:01:5:a:b:c:E";
+        readonly TestIPCom FIPCom;
+        readonly TestReceiver FReceiver;
+        readonly ServiceHost FService;
+        readonly TcpClient FControl;
+
         public EventPathTests()
         {
             Logger.Destination = LogDestination.None;
-        }
+            Settings.Set("Active=No");
+            FIPCom = new TestIPCom();
+            FReceiver = new TestReceiver();
+            FService = new ServiceHost();
+            FControl = ServiceHost.Connect(out _);
 
-        /// <summary>
-        /// Starts the service with no output active, then activates it over the control channel,
-        /// as the configurator does.
-        /// </summary>
-        static string Activate(TestIPCom AIPCom, TestReceiver AReceiver)
-        {
             string pass = new MeldenixCodec().XorEncode("slaptas", 0x4B2E4D63, 0, ',', true);
             string filter = BitConverter.ToString(Encoding.ASCII.GetBytes("001,002")).Replace("-", "");
-            return "SET_SETTINGS=Active=Yes,UseTcp=Yes,UseCom=No,sendSignal=No,OverrideData=No,SendTcpHb=No,SendCrLf=No" +
-                ",TcpIp=127.0.0.1,TcpPort=" + AReceiver.Port + ",IPCIp=127.0.0.1,IPCPort=" + AIPCom.Port +
-                ",IPCUser=oper,IPCPass=" + pass + ",Filter=" + filter;
+            ServiceHost.Send(FControl, "SET_SETTINGS=Active=Yes,UseTcp=Yes,UseCom=No,sendSignal=No,OverrideData=No,SendTcpHb=No,SendCrLf=No" +
+                ",TcpIp=127.0.0.1,TcpPort=" + FReceiver.Port + ",IPCIp=127.0.0.1,IPCPort=" + FIPCom.Port +
+                ",IPCUser=oper,IPCPass=" + pass + ",Filter=" + filter);
         }
 
-        static string Status(System.Net.Sockets.TcpClient AControl)
+        public void Dispose()
         {
-            ServiceHost.Send(AControl, "GET_STATUS");
-            return ServiceHost.Receive(AControl);
+            FControl.Close();
+            FService.Dispose();
+            FReceiver.Dispose();
+            FIPCom.Dispose();
+        }
+
+        string Status()
+        {
+            ServiceHost.Send(FControl, "GET_STATUS");
+            return ServiceHost.Receive(FControl);
         }
 
         [Fact]
         public void EventReachesReceiverAndIsAcked()
         {
-            Settings.Set("Active=No");
-            using (var ipcom = new TestIPCom())
-            using (var receiver = new TestReceiver())
-            using (new ServiceHost())
-            using (var control = ServiceHost.Connect(out _))
+            // The short PNG: packet is dropped, so the event is the first message.
+            using (FIPCom.Session("LOGIN;OK", "PNG:1:3:1", Event))
             {
-                ServiceHost.Send(control, Activate(ipcom, receiver));
-                using (ipcom.Session("LOGIN;OK", "PNG:1:3:1", "EVT:1:3:1:1130:1:01:5:a:b:c:E"))
-                {
-                    Assert.StartsWith("LOGIN;USER:oper,PASS:slaptas,VER:", ipcom.Login);
-                    Assert.EndsWith(",ID:SVC", ipcom.Login);
-                    Assert.Equal("001,002", ipcom.Filter);
-                    Assert.Equal("5031 181130E00101005\x14", receiver.Next());
-                    Assert.True(ServiceHost.WaitFor(() => Status(control).Contains("TcpBuff=0;")));
-                }
+                Assert.StartsWith("LOGIN;USER:oper,PASS:slaptas,VER:", FIPCom.Login);
+                Assert.EndsWith(",ID:SVC", FIPCom.Login);
+                Assert.Equal("001,002", FIPCom.Filter);
+                Assert.Equal("5031 181130E00101005\x14", FReceiver.Next());
+                Assert.True(ServiceHost.WaitFor(() => Status().Contains("TcpBuff=0;")));
+            }
 
-                ServiceHost.Send(control, "SET_SETTINGS=OverrideData=Yes,UseReceiverNumber=Yes,ReceiverN=7");
-                using (ipcom.Session("LOGIN;OK", "EVT:1:3:1:1130:1:01:5:a:b:c:E"))
-                {
-                    Assert.Equal("5071 181130E00101005\x14", receiver.Next());
-                }
+            ServiceHost.Send(FControl, "SET_SETTINGS=OverrideData=Yes,UseReceiverNumber=Yes,ReceiverN=7");
+            using (FIPCom.Session("LOGIN;OK", Event))
+            {
+                Assert.Equal("5071 181130E00101005\x14", FReceiver.Next());
             }
         }
 
         [Fact]
         public void RefusedLoginSetsError20AndHandsNoEventOn()
         {
-            Settings.Set("Active=No");
-            using (var ipcom = new TestIPCom())
-            using (var receiver = new TestReceiver())
-            using (new ServiceHost())
-            using (var control = ServiceHost.Connect(out _))
+            using (FIPCom.Session("LOGIN;FAIL", Event))
             {
-                ServiceHost.Send(control, Activate(ipcom, receiver));
-                using (ipcom.Session("LOGIN;FAIL", "EVT:1:3:1:1130:1:01:5:a:b:c:E"))
-                {
-                    Assert.Null(receiver.Next(2));
-                    Assert.Equal(20, IPComHandler.Error);
-                    Assert.Contains("IpcErr=20;", Status(control));
-                }
+                Assert.Null(FReceiver.Next(2));
+                Assert.Equal(20, IPComHandler.Error);
+                Assert.Contains("IpcErr=20;", Status());
             }
         }
     }

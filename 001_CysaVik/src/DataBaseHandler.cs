@@ -160,7 +160,7 @@ namespace CysaVik
 			lock (Sync)
             {
                 // An open or busy connection is reused as is. Only a closed or broken one is
-                // rebuilt.
+                // rebuilt; a setup step that fails closes it, so the next pass starts over.
                 if ((dbConnection != null) && 
                     (((dbConnection.State == ConnectionState.Open) || 
                     (dbConnection.State == ConnectionState.Connecting)) || 
@@ -238,6 +238,7 @@ namespace CysaVik
                     {
                         DoLog("Klaida bandant nustatyti ar egzistuoja reikiama DB. " + exp.Message);
                         SetError(true, 27);
+                        dbConnection.Close();
                         return false;
                     }
                 }
@@ -261,6 +262,7 @@ namespace CysaVik
                     {
                         DoLog("Klaida bandant nustatyti ar egzistuoja signalų lentelė. " + exp.Message);
                         SetError(true, 30);
+                        dbConnection.Close();
                         return false;
                     }
                 }
@@ -346,11 +348,11 @@ namespace CysaVik
             //2. Duomenis padalinkime
             String[] bits = AData.Split(':');
             
-            // Shorter messages and an empty object number are dropped silently.
+            // Shorter messages, an empty object number and an empty level are dropped silently.
             if (bits.Length < 4)
                 return;
 
-            if (String.IsNullOrEmpty(bits[1]))
+            if (String.IsNullOrEmpty(bits[1]) || String.IsNullOrEmpty(bits[2]))
                 return;
 
             //Dabar suformuoti eilučių masyvą
@@ -417,6 +419,7 @@ ALTER DATABASE [IPCom_signal_store] SET TARGET_RECOVERY_TIME = 0 SECONDS", dbCon
             {
                 DoLog("Klaida bandant sukurti reikiamą DB. " + exp.Message);
                 SetError(true, 28);
+                dbConnection.Close();
                 return false;
             }
 
@@ -466,6 +469,7 @@ COMMIT", dbConnection))
             {
                 DoLog("Klaida bandant sukurti signalų lentelę. " + exp.Message);
                 SetError(true, 29);
+                dbConnection.Close();
                 return false;
             }
 

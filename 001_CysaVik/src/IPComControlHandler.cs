@@ -101,6 +101,14 @@ namespace CysaVik
             FActive = false;
             FServer.Stop();
 
+            // The client is closed too, so that after a restart a new one is served.
+            lock (Sync)
+            {
+                if (FClient != null)
+                    FClient.Close();
+                FClient = null;
+            }
+
             DoLog("OK");
         }
         #endregion
@@ -178,7 +186,7 @@ namespace CysaVik
             try
             {
                 if ((FClient != null) && (FActive))
-                    FClient.Client.BeginReceive(FReadBuffer, 0, FReadBuffer.Length, SocketFlags.None, new AsyncCallback(DataReceived), null);
+                    FClient.Client.BeginReceive(FReadBuffer, 0, FReadBuffer.Length, SocketFlags.None, new AsyncCallback(DataReceived), FClient);
             }
             catch (Exception exp)
             {
@@ -214,7 +222,8 @@ namespace CysaVik
         /// </summary>
         private static void DataReceived(IAsyncResult ar)
         {
-            if (ar.IsCompleted)
+            // A receive of a client that Stop has closed is dropped.
+            if (ar.IsCompleted && ar.AsyncState == FClient)
             {
                 Int32 nByte = 0;
 

@@ -155,19 +155,23 @@ namespace CysaVik
                 bool success = wh.WaitOne(TimeSpan.FromSeconds(10));
                 try
                 {
-                    FClient.EndConnect(ar);
-                    // EndConnect is called before the timeout check; if it throws, the catch
-                    // handles both timeout and refusal the same way.
+                    // The timeout is checked before EndConnect, which would otherwise block until
+                    // the system gives up; closing the client ends the pending connect.
                     if (!success) // timeout
                     {
                         DoLog("Klaida jungiantis.");
                         SetError(true, 23);
+                        FClient.Close();
                         FClient = null;
                         return false;
                     }
                     else
                     {
+                        FClient.EndConnect(ar);
                         SetError(false, 0);
+                        // A new connection starts with an empty buffer and its own VER line.
+                        FFullMessageLen = 0;
+                        FVersionReceived = false;
                         // Receiving starts as soon as the connection is up, since the server
                         // speaks first with VER and LOGIN prompts.
                         Read();
@@ -178,6 +182,7 @@ namespace CysaVik
                 {
                     DoLog("Klaida jungiantis.");
                     SetError(true, 23);
+                    FClient.Close();
                     FClient = null;
                     return false;
                 }
@@ -194,7 +199,7 @@ namespace CysaVik
 
             try
             {
-                FClient.Client.BeginReceive(FReadBuffer, 0, FReadBuffer.Length, SocketFlags.None, new AsyncCallback(DataReceived), null);
+                FClient.Client.BeginReceive(FReadBuffer, 0, FReadBuffer.Length, SocketFlags.None, new AsyncCallback(DataReceived), FClient);
             }
             catch (Exception ex)
             {
@@ -226,8 +231,9 @@ namespace CysaVik
                     len = 0;
                 }
 
-                // After Stop the callback exits without re-arming a receive.
-                if (!FActive)
+                // After Stop the callback exits without re-arming a receive, also when a restart has
+                // already opened a new client and this receive belongs to the closed one.
+                if (!FActive || ar.AsyncState != FClient)
                     return;
 
                 // A zero-length receive, or an exception from EndReceive, counts as disconnection;
@@ -235,9 +241,12 @@ namespace CysaVik
                 if (len == 0)
                 {
                     DoLog("Serveris atsijungė.");
-                    if (FClient != null)
-                        FClient.Close();
-                    FClient = null;
+                    lock (Sync)
+                    {
+                        if (FClient != null)
+                            FClient.Close();
+                        FClient = null;
+                    }
                     SetError(true, 25);
                     return;
                 }
@@ -262,10 +271,9 @@ namespace CysaVik
                     if (FFullMessageLen < 2)
                         return;
 
-                    // The header path is taken only when neither byte 0 is 0x45 nor byte 1 is 0x01
-                    // fails; with &&, a buffer whose first byte alone is 0x45 is still treated as
-                    // headered.
-                    if (FFullMessage[0] != 0x45 && FFullMessage[1] != 0x01)
+                    // The header path is taken only when byte 0 is 0x45 and byte 1 is 0x01; anything
+                    // else, such as a text line starting with 'E', is read as a line.
+                    if (FFullMessage[0] != 0x45 || FFullMessage[1] != 0x01)
                     {
                         // apzvelgiames visus gautus baitus ir ieškome LF (10-o). Jei jo neradome - nutraukiam žingsnį, nes iš to nieko nebus.
                         int lfPos = 0;
@@ -292,10 +300,10 @@ namespace CysaVik
                     if (hasHeader)
                     {
                         // jei turime antraštę, paskaičiuojam žinutės ilgį iš antraštės baitų
-                        UInt32 messageLen = (UInt32)FFullMessage[5] << 8 + FFullMessage[4] + FFullMessage[2] << 16 + FFullMessage[3] << 24;
+                        UInt32 messageLen = (UInt32)(FFullMessage[5] << 8) + FFullMessage[4] + (UInt32)(FFullMessage[2] << 16) + (UInt32)(FFullMessage[3] << 24);
 
-                        // skaičiuojame ar tikrai gavom tiek duomenų, kiek tikimes. 10 - tai yra mūs nustatytas antraštės dydis.
-                        if ((messageLen + 10) > FFullMessageLen)
+                        // skaičiuojame ar tikrai gavom tiek duomenų, kiek tikimes. 8 - tai yra antraštės dydis (MeldenixCodec.MakePacket).
+                        if ((messageLen + 8) > FFullMessageLen)
                         {
                             // jei nėra tiek daug gautų duomenų, tada tiesiog nutraukiam skaitymą dėl to, kad reikia daugiau informacijos
                             return;
@@ -330,13 +338,12 @@ namespace CysaVik
                             }
                         }
 
-                        // The VER check runs once per connection and must precede login handling;
-                        // it reads FFullMessage after the line has been cut from it, using the
-                        // length of the last receive.
-                        if (!FVersionReceived && len > 4 && FFullMessage[0] == 0x56 && FFullMessage[1] == 0x45 && FFullMessage[2] == 0x52 && FFullMessage[3] == 0x3A)
+                        // The VER check runs once per connection and must precede login handling; it
+                        // reads the line that was cut from FFullMessage above.
+                        if (!FVersionReceived && fullMessage.Length > 4 && fullMessage[0] == 0x56 && fullMessage[1] == 0x45 && fullMessage[2] == 0x52 && fullMessage[3] == 0x3A)
                         {
                             // tiriame ar gavom VER žinutę. Ji būtų pirmoji mūsų buferyje ir ją reikia gauti prieš bandant bandyti Login.
-                            String data = ASCIIEncoding.ASCII.GetString(FFullMessage, 0, len);
+                            String data = ASCIIEncoding.ASCII.GetString(fullMessage, 0, fullMessage.Length);
                             HandleIPComVersion(data);
                             FVersionReceived = true;
                         }
@@ -352,8 +359,9 @@ namespace CysaVik
                     int readFrom = 0;
                     String packet = "";
                     // Packets are extracted from the same buffer while the codec advances
-                    // readFrom; after the loop the whole buffer is discarded, so a partial
-                    // trailing packet is lost.
+                    // readFrom; after the loop what follows the last whole packet or the line cut
+                    // above is kept for the next receive, and headered data that gave no packet
+                    // is discarded.
                     do
                     {
                         packet = codec.ExtractPacket(FFullMessage, FFullMessageLen, ref readFrom, 0x86EA070D);
@@ -401,7 +409,13 @@ namespace CysaVik
 
                     } while (readFrom != 0 || !String.IsNullOrEmpty(packet));
 
-                    FFullMessageLen = 0;
+                    if (readFrom > 0 || !hasHeader)
+                    {
+                        FFullMessageLen -= readFrom;
+                        Buffer.BlockCopy(FFullMessage, readFrom, FFullMessage, 0, FFullMessageLen);
+                    }
+                    else
+                        FFullMessageLen = 0;
                 }
                 finally
                 {
@@ -507,7 +521,8 @@ namespace CysaVik
                     else
                     {
                         if (FClient != null)
-                            FClient = null;
+                            FClient.Close();
+                        FClient = null;
                     }
                 }
             }
@@ -543,10 +558,10 @@ namespace CysaVik
             if (!vers[0].StartsWith("VER:"))
                 return false;
 
-            // Takes exactly four characters after "VER:", so a shorter version string throws;
-            // comparison is ordinal text, so "10.0" sorts below "4.29".
-            string ipcomVrs = vers[0].Substring(4, 4);
-            if (ipcomVrs.CompareTo(MinIPcomVersion) < 0) // pavyzdys 3.4 == 3.4; 2.9 < 3.0
+            // Compared part by part as numbers, so "10.0" is above "4.29"; text that is no version
+            // is not supported.
+            Version ipcomVrs;
+            if (!Version.TryParse(vers[0].Substring(4), out ipcomVrs) || ipcomVrs < new Version(MinIPcomVersion)) // pavyzdys 3.4 == 3.4; 2.9 < 3.0
                 return false;
 
 

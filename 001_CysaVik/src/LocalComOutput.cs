@@ -19,6 +19,8 @@ namespace CysaVik
         private SerialPort FPort;
 
         private bool FWaitingForResponse = false;
+        private int FSends = 0; // writes of the head message since it became the head
+        private int FAcksToSkip = 0; // ACKs still owed to resends of messages already removed
         private DateTime FLastMessageSent = DateTime.MinValue;
 
         private Thread FComWorker;
@@ -387,6 +389,7 @@ namespace CysaVik
 
             // FActive is set before the worker starts so its loop runs at least once.
             FActive = true;
+            FAcksToSkip = 0;
             FPort = new SerialPort(Port, tmpInt, par, databits, stopbits);
             FPort.Handshake = Handshake.None;
             if (FlowControl == "Software")
@@ -408,25 +411,48 @@ namespace CysaVik
         /// </summary>
         private void FPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            String data = FPort.ReadExisting();
+            String data;
+            try
+            {
+                // Stop may close the port and clear FPort while this runs on the port's event
+                // thread, so the port that raised the event is read.
+                data = ((SerialPort)sender).ReadExisting();
+            }
+            catch (InvalidOperationException)
+            {
+                return;
+            }
 
             bool next = false;
 
             if (String.IsNullOrEmpty(data))
                 return;
 
-            // Only an ACK (0x06) as the first received character, while a reply is awaited,
-            // removes the sent message; other data is ignored.
-            if (data[0] == 0x06 && FWaitingForResponse) //ACK - žinutė priimta
+            // Only an ACK (0x06) while a reply is awaited removes the sent message; other data is
+            // ignored. ACKs owed to resends of a removed message are skipped; one that comes while
+            // a message waits may be its own, so that message owes one less.
+            lock (Sync)
             {
-                lock (Sync)
+                foreach (char c in data)
                 {
-                    // ClearBuffer may empty the queue while a reply is pending, so the dequeue is
-                    // guarded.
-                    if (FBuffer.Count > 0)
-                        FBuffer.Dequeue();
-                    FWaitingForResponse = false;
-                    next = true;
+                    if (c != 0x06)
+                        continue;
+                    if (FAcksToSkip > 0)
+                    {
+                        FAcksToSkip--;
+                        if (FWaitingForResponse)
+                            FSends--;
+                    }
+                    else if (FWaitingForResponse) //ACK - žinutė priimta
+                    {
+                        // ClearBuffer may empty the queue while a reply is pending, so the dequeue
+                        // is guarded.
+                        if (FBuffer.Count > 0)
+                            FBuffer.Dequeue();
+                        FWaitingForResponse = false;
+                        FAcksToSkip = FSends - 1;
+                        next = true;
+                    }
                 }
             }
 
@@ -462,7 +488,8 @@ namespace CysaVik
                 FPort.Close();
             FPort = null;
 
-            FBuffer.Clear();
+            // Also clears the wait for an ACK, so that after a restart Send wakes the worker.
+            ClearBuffer();
             
             
             // pasakom kad galima valyt memory
@@ -553,6 +580,8 @@ namespace CysaVik
                             String msg = FBuffer.Peek();
                             byte[] data = ASCIIEncoding.ASCII.GetBytes(msg);
                             FPort.Write(data, 0, data.Length);
+                            // A resend while the ACK is awaited owes one more ACK for the head.
+                            FSends = FWaitingForResponse ? FSends + 1 : 1;
                             FWaitingForResponse = true;
                             FLastMessageSent = DateTime.Now;
                         }

@@ -9,8 +9,8 @@ namespace CysaVik
 {
     /// <summary>
     /// Queues outgoing messages and sends them one at a time over TCP. The head of the queue stays
-    /// queued until a reply starting with ACK (0x06) arrives. If no ACK comes, the worker wakes
-    /// again within 10 seconds and resends the same head message.
+    /// queued until an ACK (0x06) arrives. If no ACK comes, the worker wakes again within 10
+    /// seconds and resends the same head message.
     /// </summary>
     class LocalTcpOutput
     {
@@ -20,6 +20,8 @@ namespace CysaVik
         bool FActive;
         Queue<string> FBuffer;
         bool FWaitingForResponse;
+        int FSends; // writes of the head message since it became the head
+        int FAcksToSkip; // ACKs still owed to resends of messages already removed
         DateTime FLastMessageSent;
 
         Thread FTcpWorker;
@@ -102,7 +104,7 @@ namespace CysaVik
             FLastMessageSent = DateTime.MinValue;
 
             FCondition = new AutoResetEvent(false);
-            // 2 MiB receive buffer. Only byte 0 of each read is inspected, for the ACK.
+            // 2 MiB receive buffer. Each read is scanned for ACK bytes.
             FReadBuffer = new byte[2097152];
         }
 
@@ -122,9 +124,10 @@ namespace CysaVik
                 return;
             }
 
-            // Only the configuration errors 15 and 16 are cleared on restart. Any other error code
-            // still set here makes the HasError check below abort the start.
-            if (FError == 15 || FError == 16)
+            // The configuration errors 13-15, which Start checks again below, and the connect
+            // timeout 16 are cleared on restart. Any other error code still set here makes the
+            // HasError check below abort the start.
+            if (FError >= 13 && FError <= 16)
             {
                 SetError(false, 0);
             }
@@ -264,6 +267,8 @@ namespace CysaVik
                                     data = data.Concat(new byte[] { 13, 10 }).ToArray();
                                 }
                                 FClient.Client.Send(data);
+                                // A resend while the ACK is awaited owes one more ACK for the head.
+                                FSends = FWaitingForResponse ? FSends + 1 : 1;
                                 FWaitingForResponse = true;
                                 FLastMessageSent = DateTime.Now;
                             }
@@ -332,7 +337,8 @@ namespace CysaVik
                 FClient.Close();
                 FClient = null;
             }
-            FBuffer.Clear();
+            // Also clears the wait for an ACK, so that after a restart Send wakes the worker.
+            ClearBuffer();
             GC.Collect();
             DoLog("OK");
         }
@@ -355,20 +361,26 @@ namespace CysaVik
                 }
 
                 FClient = new TcpClient();
+                // ACKs of the old connection never come, so the head is sent as new.
+                FWaitingForResponse = false;
+                FAcksToSkip = 0;
                 var result = FClient.BeginConnect(IP, Port, null, null);
                 // Waits up to 10 seconds for the connection, while holding Sync, so Send and
                 // status reads block during that time.
                 var success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10));
                 try
                 {
-                    FClient.EndConnect(result);
+                    // Checked before EndConnect, which would block until the system gives up;
+                    // closing the client ends the pending connect.
                     if (!success)
                     {
                         DoLog("Klaida jungiantis.");
                         SetError(true, SC_TCP__TIMEOUT_CONNECTING);
+                        FClient.Close();
                         FClient = null;
                         return false;
                     }
+                    FClient.EndConnect(result);
                     SetError(false, 0);
                     // Starts the async receive chain. DataReceived reissues Read after every chunk
                     // until the peer disconnects.
@@ -379,6 +391,7 @@ namespace CysaVik
                 {
                     DoLog("Klaida jungiantis.");
                     SetError(true, SC_TCP__TIMEOUT_CONNECTING);
+                    FClient.Close();
                     FClient = null;
                     return false;
                 }
@@ -398,7 +411,7 @@ namespace CysaVik
             try
             {
                 FClient.Client.BeginReceive(FReadBuffer, 0, FReadBuffer.Length, SocketFlags.None,
-                    new AsyncCallback(DataReceived), null);
+                    new AsyncCallback(DataReceived), FClient);
             }
             catch (Exception ex)
             {
@@ -427,7 +440,8 @@ namespace CysaVik
                 {
                     nBytesRead = 0;
                 }
-                if (!FActive)
+                // A receive of a client that a restart has already replaced is dropped too.
+                if (!FActive || ar.AsyncState != FClient)
                 {
                     return;
                 }
@@ -438,30 +452,47 @@ namespace CysaVik
                 {
                     // Disconnected
                     DoLog("Serveris atsijungė.");
-                    if (FClient != null)
+                    lock (Sync)
                     {
-                        FClient.Close();
+                        if (FClient != null)
+                        {
+                            FClient.Close();
+                        }
+                        FClient = null;
                     }
-                    FClient = null;
                     SetError(true, SC_TCP__DISCONNECTED);
                     return;
                 }
                 try
                 {
-                    if (FReadBuffer[0] == 6 /* ACK */)
+                    bool next = false;
+                    lock (Sync)
                     {
-                        lock (Sync)
+                        for (int i = 0; i < nBytesRead; i++)
                         {
+                            if (FReadBuffer[i] != 6 /* ACK */)
+                                continue;
+                            // ACKs owed to resends of a removed message are skipped; one that comes
+                            // while a message waits may be its own, so that message owes one less.
                             // An ACK is ignored unless a message is awaiting one, so heartbeat
                             // replies or stray ACKs never drop unsent messages.
-                            if (FBuffer.Count > 0 && FWaitingForResponse)
+                            if (FAcksToSkip > 0)
+                            {
+                                FAcksToSkip--;
+                                if (FWaitingForResponse)
+                                    FSends--;
+                            }
+                            else if (FBuffer.Count > 0 && FWaitingForResponse)
                             {
                                 FBuffer.Dequeue();
                                 FWaitingForResponse = false;
+                                FAcksToSkip = FSends - 1;
+                                next = true;
                             }
                         }
-                        FCondition.Set();
                     }
+                    if (next)
+                        FCondition.Set();
                 }
                 finally
                 {

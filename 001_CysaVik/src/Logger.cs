@@ -42,6 +42,11 @@ namespace CysaVik
                     case LogDestination.Console:
                         Console.WriteLine(stamp);
                         break;
+                    case LogDestination.Debug:
+                        // Trace, unlike Debug, is compiled into every build; both write to the
+                        // debug output.
+                        Trace.WriteLine(stamp);
+                        break;
                     default:
                         break;
                 }

@@ -163,7 +163,7 @@ namespace CysaVik
             }
 
             // Remove CR/LF
-            while (AInput[AIndex] == 10 || AInput[AIndex] == 13)
+            while (AIndex < ALength && (AInput[AIndex] == 10 || AInput[AIndex] == 13))
             {
                 AIndex++;
             }

@@ -37,12 +37,12 @@ namespace CysaVik
             m.Invoke(servicesToRun[0], new object[] { new string[] { } });
             Logger.DoLog("", "OK");
 
-            // Loop until "q" is entered
+            // Loop until "q" is entered or the input ends
             string res;
             do
             {
                 res = Console.ReadLine();
-            } while (res != "q");
+            } while (res != "q" && res != null);
 
             // Stop services
             var m2 = typeof(ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
@@ -51,8 +51,10 @@ namespace CysaVik
             Logger.DoLog("", "OK");
 
             Logger.DoLog("", "Darbas baigtas.");
-            // Keeps the console window open after shutdown until a key is pressed.
-            Console.ReadKey();
+            // Keeps the console window open after shutdown until a key is pressed; redirected input
+            // has no keys to wait for.
+            if (!Console.IsInputRedirected)
+                Console.ReadKey();
         }
     }
 }

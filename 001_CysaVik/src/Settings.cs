@@ -302,8 +302,8 @@ namespace CysaVik
         {
           if (subKey == null)
           {
-            // The key returned by CreateSubKey is not kept. The key is reopened writable below.
-            rk.CreateSubKey(@"Software\DRABEBEXOutput");
+            // The key returned by CreateSubKey is closed at once. The key is reopened writable below.
+            rk.CreateSubKey(@"Software\DRABEBEXOutput")?.Close();
           }
         }
         using (RegistryKey subKey = rk.OpenSubKey(@"Software\DRABEBEXOutput", true))
@@ -311,6 +311,7 @@ namespace CysaVik
           if (subKey == null)
           {
             Logger.DoLog("[Settings]", "Nepavyko sukurti registro įrašo, todėl nustatymai išsaugoti nebus.");
+            return;
           }
           subKey.SetValue("IPComIP", IPComIP);
           subKey.SetValue("IPComPort", IPComPort);
@@ -380,76 +381,80 @@ namespace CysaVik
     /// </summary>
     public static string Get()
     {
-      System.Text.StringBuilder result = new System.Text.StringBuilder();
-      // Fields are read directly here, bypassing the locking properties.
-      result.Append("Active="); result.Append(BoolToYesNo(FLocalOutputEnabled));
-      result.Append(",");
-      result.Append("OverrideData="); result.Append(BoolToYesNo(FUseDataOverride));
-      result.Append(",");
-      result.Append("UseCom="); result.Append(BoolToYesNo(FEnableLocalCom));
-      result.Append(",");
-      result.Append("UseTcp="); result.Append(BoolToYesNo(FEnableLocalTCP));
-      result.Append(",");
-      result.Append("UseReceiverNumber="); result.Append(BoolToYesNo(FOverrideReceiver));
-      result.Append(",");
-      result.Append("UseLineNumber="); result.Append(BoolToYesNo(FOverrideLine));
-      result.Append(",");
-      result.Append("SendComHb="); result.Append(BoolToYesNo(FLocalComHeartBeatEnabled));
-      result.Append(",");
-      result.Append("SendTcpHb="); result.Append(BoolToYesNo(FLocalTCPHeartBeatEnabled));
-      result.Append(",");
-      result.Append("ReceiverN="); result.Append(FOutputReceiverNr);
-      result.Append(",");
-      result.Append("LineN="); result.Append(FOutputLineNr);
-      result.Append(",");
-      // ComN is derived from the first ';'-separated item of the COM settings. "Port:COM3;9600"
-      // gives ComN=COM3.
-      if (!String.IsNullOrEmpty(FLocalComSettings))
+      lock (Sync)
       {
-        string[] items = FLocalComSettings.Split(';');
-        // If the settings are non-empty but do not start with "Port:", ComN is left out entirely
-        // rather than set to N/A.
-        if ((items.Length > 0) && (items[0].StartsWith("Port:")))
+        System.Text.StringBuilder result = new System.Text.StringBuilder();
+        // Fields are read directly here under Sync, so a concurrent Set is seen whole or not at
+        // all.
+        result.Append("Active="); result.Append(BoolToYesNo(FLocalOutputEnabled));
+        result.Append(",");
+        result.Append("OverrideData="); result.Append(BoolToYesNo(FUseDataOverride));
+        result.Append(",");
+        result.Append("UseCom="); result.Append(BoolToYesNo(FEnableLocalCom));
+        result.Append(",");
+        result.Append("UseTcp="); result.Append(BoolToYesNo(FEnableLocalTCP));
+        result.Append(",");
+        result.Append("UseReceiverNumber="); result.Append(BoolToYesNo(FOverrideReceiver));
+        result.Append(",");
+        result.Append("UseLineNumber="); result.Append(BoolToYesNo(FOverrideLine));
+        result.Append(",");
+        result.Append("SendComHb="); result.Append(BoolToYesNo(FLocalComHeartBeatEnabled));
+        result.Append(",");
+        result.Append("SendTcpHb="); result.Append(BoolToYesNo(FLocalTCPHeartBeatEnabled));
+        result.Append(",");
+        result.Append("ReceiverN="); result.Append(FOutputReceiverNr);
+        result.Append(",");
+        result.Append("LineN="); result.Append(FOutputLineNr);
+        result.Append(",");
+        // ComN is derived from the first ';'-separated item of the COM settings. "Port:COM3;9600"
+        // gives ComN=COM3.
+        if (!String.IsNullOrEmpty(FLocalComSettings))
         {
-          // Set ignores ComN. Only ComSettings is applied back.
-          result.Append("ComN="); result.Append(items[0].Substring("Port:".Length));
+          string[] items = FLocalComSettings.Split(';');
+          // If the settings are non-empty but do not start with "Port:", ComN is left out entirely
+          // rather than set to N/A.
+          if ((items.Length > 0) && (items[0].StartsWith("Port:")))
+          {
+            // Set ignores ComN. Only ComSettings is applied back.
+            result.Append("ComN="); result.Append(items[0].Substring("Port:".Length));
+            result.Append(",");
+          }
+
+        } 
+        else
+        {
+          result.Append("ComN="); result.Append("N/A");
           result.Append(",");
         }
-
-      } 
-      else
-      {
-        result.Append("ComN="); result.Append("N/A");
+        result.Append("ComSettings="); result.Append(FLocalComSettings);
         result.Append(",");
+        result.Append("ComHb="); result.Append(FLocalComHeartBeatInterval.ToString());
+        result.Append(",");
+        result.Append("TcpHb="); result.Append(FLocalTCPHeartBeatInterval.ToString());
+        result.Append(",");
+        result.Append("TcpIp="); result.Append(FLocalOutputTCPIp);
+        result.Append(",");
+        result.Append("TcpPort="); result.Append(FLocalTCPPort);
+        result.Append(",");
+        result.Append("IPCIp="); result.Append(FIPComIP);
+        result.Append(",");
+        result.Append("IPCPort="); result.Append(FIPComPort);
+        result.Append(",");
+        // The password is never emitted here, although Set accepts it as IPCPass.
+        result.Append("IPCUser="); result.Append(FIPComUser);
+        result.Append(",");
+        result.Append("Filter="); result.Append(FInputFilter);
+        result.Append(",");
+        result.Append("SendCrLf="); result.Append(BoolToYesNo(FSendCrLf));
+        result.Append(",");
+        // Only the server and user are emitted for the database. Set also accepts dbPass.
+        result.Append("db="); result.Append(FSqlServer);
+        result.Append(",");
+        result.Append("dbUser="); result.Append(FSqlUser);
+        result.Append(",");
+        result.Append("sendSignal="); result.Append(BoolToYesNo(FSendSignal));
+        return result.ToString();
       }
-      result.Append("ComSettings="); result.Append(FLocalComSettings);
-      result.Append(",");
-      result.Append("ComHb="); result.Append(FLocalComHeartBeatInterval.ToString());
-      result.Append(",");
-      result.Append("TcpHb="); result.Append(FLocalTCPHeartBeatInterval.ToString());
-      result.Append(",");
-      result.Append("TcpIp="); result.Append(FLocalOutputTCPIp);
-      result.Append(",");
-      result.Append("TcpPort="); result.Append(FLocalTCPPort);
-      result.Append(",");
-      result.Append("IPCIp="); result.Append(FIPComIP);
-      result.Append(",");
-      result.Append("IPCPort="); result.Append(FIPComPort);
-      result.Append(",");
-      // The password is never emitted here, although Set accepts it as IPCPass.
-      result.Append("IPCUser="); result.Append(FIPComUser);
-      result.Append(",");
-      result.Append("Filter="); result.Append(FInputFilter);
-      result.Append(",");
-      result.Append("SendCrLf="); result.Append(BoolToYesNo(FSendCrLf));
-      result.Append(",");
-      // Only the server and user are emitted for the database. Set also accepts dbPass.
-      result.Append("db="); result.Append(FSqlServer);
-      result.Append(",");
-      result.Append("dbUser="); result.Append(FSqlUser);
-      result.Append(",");
-      result.Append("sendSignal="); result.Append(BoolToYesNo(FSendSignal));
-      return result.ToString();
     }
 
     /// <summary>

@@ -19,8 +19,8 @@ namespace CysaVik
 
         public ipccoutput()
         {
-            this.ServiceName = "drabebex_out";
             InitializeComponent();
+            this.ServiceName = "drabebex_out";
             if (Logger.Destination == LogDestination.EventViewer)
             {
                 Logger.SourceForEventViewer = "DRABEBEXOutput";

@@ -17,6 +17,12 @@ namespace CysaVik.Tests
             index = 0;
             Assert.Equal("", codec.ExtractPacket(frame, frame.Length, ref index, 0x86EA070D));
             Assert.Equal(0, index);
+
+            // CR/LF up to the end of the buffer is skipped without running past it.
+            byte[] lines = System.Text.Encoding.ASCII.GetBytes("\r\n\r\n\r\n\r\n\r\n");
+            index = 0;
+            Assert.Equal("", codec.ExtractPacket(lines, lines.Length, ref index, 0x86EA070D));
+            Assert.Equal(lines.Length, index);
         }
 
         [Fact]

@@ -16,18 +16,24 @@ namespace CysaVik.Tests
         public DatabaseTests()
         {
             Logger.Destination = LogDestination.None;
-            FServer = Process.Start(new ProcessStartInfo(ServiceHost.Stub("sqlserver/sqlserver"), FPort + " sa Slaptas1")
+            FServer = StartServer(FPort, "");
+        }
+
+        Process StartServer(int APort, string AOptions)
+        {
+            var server = Process.Start(new ProcessStartInfo(ServiceHost.Stub("sqlserver/sqlserver"), APort + " sa Slaptas1" + AOptions)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            FServer.OutputDataReceived += (s, e) =>
+            server.OutputDataReceived += (s, e) =>
             {
                 if (e.Data != null && e.Data.StartsWith("row "))
                     FRows.Add(e.Data.Substring(e.Data.IndexOf(": ") + 2));
             };
-            FServer.BeginOutputReadLine();
-            ServiceHost.WaitFor(() => !ServiceHost.PortIsFree(FPort));
+            server.BeginOutputReadLine();
+            ServiceHost.WaitFor(() => !ServiceHost.PortIsFree(APort));
+            return server;
         }
 
         public void Dispose()
@@ -62,11 +68,31 @@ namespace CysaVik.Tests
             Assert.StartsWith("124 | C | NUL | ", NextRow());
             Assert.False(DatabaseHandler.HasError);
 
-            // Packets with fewer than four fields or no object number are dropped.
+            // Packets with fewer than four fields, no object number or no level are dropped.
             DatabaseHandler.HandleSignal("SLV:125:A");
             DatabaseHandler.HandleSignal("SLV::A:B");
+            DatabaseHandler.HandleSignal("SLV:127::B");
             DatabaseHandler.HandleSignal("SLV:126:D:E");
             Assert.StartsWith("126 | D | E | ", NextRow());
+        }
+
+        [Fact]
+        public void SetupThatFailedIsDoneAgainOnTheNextPass()
+        {
+            int port = ServiceHost.FreePort();
+            using (var server = StartServer(port, " --deny-create 1"))
+            {
+                try
+                {
+                    Start("127.0.0.1," + port, "sa", "Slaptas1");
+                    DatabaseHandler.HandleSignal("SLV:123:A:B");
+                    Assert.StartsWith("123 | A | B | ", NextRow());
+                }
+                finally
+                {
+                    server.Kill();
+                }
+            }
         }
 
         [Theory]

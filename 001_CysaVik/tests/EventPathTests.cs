@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace CysaVik.Tests
@@ -64,6 +66,47 @@ namespace CysaVik.Tests
             using (FIPCom.Session("LOGIN;OK", Event))
             {
                 Assert.Equal("5071 181130E00101005\x14", FReceiver.Next());
+            }
+        }
+
+        [Fact]
+        public void PacketsSplitOrJoinedAcrossReadsAllArrive()
+        {
+            var codec = new MeldenixCodec();
+            byte[] first = codec.MakePacket(Event, 0x86EA070D);
+            byte[] second = codec.MakePacket("EVT:2:12:4:1401:3:07:12:x:y:z:R", 0x86EA070D);
+            using (var client = FIPCom.Session("LOGIN;OK"))
+            {
+                var stream = client.GetStream();
+                // The head of a packet, its tail with the head of the next, that one's tail, then a
+                // text line that starts with 'E' and a packet behind it.
+                TestIPCom.Write(stream, first.Take(10).ToArray());
+                Thread.Sleep(300);
+                TestIPCom.Write(stream, TestIPCom.Join(first.Skip(10).ToArray(), second.Take(10).ToArray()));
+                Thread.Sleep(300);
+                TestIPCom.Write(stream, second.Skip(10).ToArray());
+                Thread.Sleep(300);
+                TestIPCom.Write(stream, TestIPCom.Join(Encoding.ASCII.GetBytes("END\r\n"), codec.MakePacket("PNG:3:5:2:0602:0:00:0:p:q:r:E", 0x86EA070D)));
+                Assert.Equal("5031 181130E00101005\x14", FReceiver.Next());
+                Assert.Equal("5124 181401R00307012\x14", FReceiver.Next());
+                Assert.Equal("5052 180602E00000000\x14", FReceiver.Next());
+            }
+        }
+
+        [Fact]
+        public void VersionLineIsCheckedAsNumbers()
+        {
+            // The VER line comes in the same read as the LOGIN prompt.
+            FIPCom.Version = "VER:4.00;CONTROL:1.0.0";
+            using (FIPCom.Session(null))
+                Assert.True(ServiceHost.WaitFor(() => IPComHandler.Error == 19));
+
+            ServiceHost.Send(FControl, "SET_SETTINGS=Active=Yes");
+            FIPCom.Version = "VER:10.0;CONTROL:1.0.0";
+            using (FIPCom.Session("LOGIN;OK", Event))
+            {
+                Assert.Equal("5031 181130E00101005\x14", FReceiver.Next());
+                Assert.False(IPComHandler.HasError);
             }
         }
 

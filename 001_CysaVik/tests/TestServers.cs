@@ -17,6 +17,7 @@ namespace CysaVik.Tests
         readonly MeldenixCodec FCodec = new MeldenixCodec();
         public int Port { get { return ((IPEndPoint)FListener.LocalEndpoint).Port; } }
         public string Login, Filter;
+        public string Version = "VER:4.29;CONTROL:1.0.0";
 
         public TestIPCom()
         {
@@ -24,8 +25,9 @@ namespace CysaVik.Tests
         }
 
         /// <summary>
-        /// Takes the service's next connection: VER line, LOGIN prompt, answers the login with
-        /// AAnswer, reads the filter after LOGIN;OK, then sends APackets.
+        /// Takes the service's next connection: VER line and LOGIN prompt in one write, answers the
+        /// login with AAnswer (none when null), reads the filter after LOGIN;OK, then sends
+        /// APackets.
         /// </summary>
         public TcpClient Session(string AAnswer, params string[] APackets)
         {
@@ -34,9 +36,9 @@ namespace CysaVik.Tests
             var client = FListener.AcceptTcpClient();
             client.ReceiveTimeout = 10000;
             var stream = client.GetStream();
-            Write(stream, Encoding.ASCII.GetBytes("VER:4.29;CONTROL:1.0.0\r\n"));
-            Thread.Sleep(300);
-            Write(stream, FCodec.MakePacket("LOGIN:", Key));
+            Write(stream, Join(Encoding.ASCII.GetBytes(Version + "\r\n"), FCodec.MakePacket("LOGIN:", Key)));
+            if (AAnswer == null)
+                return client;
             Login = ReadPacket(stream);
             Write(stream, FCodec.MakePacket(AAnswer, Key));
             if (AAnswer == "LOGIN;OK")
@@ -49,9 +51,17 @@ namespace CysaVik.Tests
             return client;
         }
 
-        static void Write(NetworkStream AStream, byte[] AData)
+        public static void Write(NetworkStream AStream, byte[] AData)
         {
             AStream.Write(AData, 0, AData.Length);
+        }
+
+        public static byte[] Join(params byte[][] AParts)
+        {
+            var result = new System.Collections.Generic.List<byte>();
+            foreach (var part in AParts)
+                result.AddRange(part);
+            return result.ToArray();
         }
 
         string ReadPacket(NetworkStream AStream)

@@ -88,21 +88,21 @@ namespace SP13RemoteControl
         private void setZonesCount(string receivedCommand)
         {
             var values = receivedCommand.Split(',');
-            // The zone field is the third comma field, "ZONE=...", so i runs across the "ZONE="
-            // text too.
+            // The zone field is the third comma field, "ZONE=..."; its name is cut off, so i runs
+            // over the zone digits only.
             if (values.Length <= 2)
             {
                 zonesCount = 0;
                 return;
             }
-            string zones = values[2];
+            string zones = values[2].Substring(values[2].IndexOf('=') + 1);
 
             bool zonesFound = false;
             // Detect if any zone is on the number 9, if so this is the end of the zone definition.
             for (int i = 0; i < zones.Length; i++)
             {
-                // Throws FormatException on any character that is not a digit, including the
-                // letters of "ZONE=" and hex digits such as 'F'.
+                // Throws FormatException on any character that is not a digit, such as the hex
+                // digit 'F'.
                 int zone = Convert.ToInt32(zones[i].ToString());
                 if (zone == 9) // zone not found
                 {
@@ -144,7 +144,7 @@ namespace SP13RemoteControl
             {
                 return;
             }
-            string zones = values[2];
+            string zones = values[2].Substring(values[2].IndexOf('=') + 1);
             // Capped by zonesCount, so setZonesCount must run first for the same reply.
             for (int i = 0; i < zonesCount && i < zones.Length; i++)
             {
@@ -342,6 +342,9 @@ namespace SP13RemoteControl
                 // Polling runs on its own thread so the receive path is not held up by its
                 // 10-second waits.
                 fullUidThread = new Thread(() => getfullUId());
+                // A background thread, so it does not keep the program alive after the window
+                // closes.
+                fullUidThread.IsBackground = true;
                 fullUidThread.Start();
                 loginSucceeded = true;
             }

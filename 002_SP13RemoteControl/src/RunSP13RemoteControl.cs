@@ -221,10 +221,20 @@ namespace SP13RemoteControl
             {
                 Globals.main.grbHide.Visibility = System.Windows.Visibility.Hidden;
             }));
-            loginWindow.Dispatcher.BeginInvoke((Action)(() =>
+            // The dialog runs on the window's thread; Invoke waits for it, so the loop below logs
+            // on with what the user entered.
+            loginWindow.Dispatcher.Invoke((Action)(() =>
             {
                 loginWindow.CallShowDialog();
             }));
+            userName = loginWindow.getUserName;
+            password = loginWindow.getPassword;
+            ipAddress = loginWindow.getIpAddress;
+            if (loginWindow.getClose)
+            {
+                Globals.main.Dispatcher.Invoke((Action)(() => Globals.main.Close()));
+                return;
+            }
 
             while (refresh.getConnectionLost)
             {
@@ -240,13 +250,14 @@ namespace SP13RemoteControl
                 if (refresh.getConnectionLost)
                 {
                     MessageBox.Show("Login wasn't successfull");
-                    loginWindow.CallShowDialog();
+                    loginWindow.Dispatcher.Invoke((Action)(() => loginWindow.CallShowDialog()));
                     userName = loginWindow.getUserName;
                     password = loginWindow.getPassword;
                     ipAddress = loginWindow.getIpAddress;
                     if (loginWindow.getClose)
                     {
-                        Globals.main.Close();
+                        Globals.main.Dispatcher.Invoke((Action)(() => Globals.main.Close()));
+                        return;
                     }
                 }
             }

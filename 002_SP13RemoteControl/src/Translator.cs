@@ -45,12 +45,14 @@ namespace SP13RemoteControl
         {
             string assemblyFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             // The first row is a header and fields are split on ';'. The file must sit next to the
-            // executable, and the reader and stream are not closed here.
-            var csv = new CsvReader(new StreamReader(assemblyFolder + @"\languagesRemoteControl.csv"), true, ';');
-            dt = new DataTable();
-            // Column names come from the header row, so the lookups below need a "Key" column and
-            // per-language "<language>_T" and "<language>_H" columns.
-            dt.Load(csv);
+            // executable; disposing the reader closes the stream.
+            using (var csv = new CsvReader(new StreamReader(assemblyFolder + @"\languagesRemoteControl.csv"), true, ';'))
+            {
+                dt = new DataTable();
+                // Column names come from the header row, so the lookups below need a "Key" column
+                // and per-language "<language>_T" and "<language>_H" columns.
+                dt.Load(csv);
+            }
             return dt;
         }
 
@@ -266,9 +268,8 @@ namespace SP13RemoteControl
 
             string controlName = "Key = '" + Name.Substring(3) + "'";    // remove indicator of object from controlname
             DataRow[] dr = dt.Select(controlName);
-            // A missing cell gives DBNull, not null, so the "?name?" marker only shows when the
-            // key row is not there at all.
-            if (dr.Length == 0 || dr[0][language + "_T"] == null)
+            // A missing row or an empty (DBNull) cell shows the "?name?" marker.
+            if (dr.Length == 0 || dr[0][language + "_T"] == DBNull.Value)
             {
                 Header.SetValue(col, "?" + Name + "?", null);
             }

@@ -82,11 +82,11 @@ namespace CysaVik.Tests
                 // text line that starts with 'E' and a packet behind it.
                 TestIPCom.Write(stream, first.Take(10).ToArray());
                 Thread.Sleep(300);
-                TestIPCom.Write(stream, TestIPCom.Join(first.Skip(10).ToArray(), second.Take(10).ToArray()));
+                TestIPCom.Write(stream, first.Skip(10).Concat(second.Take(10)).ToArray());
                 Thread.Sleep(300);
                 TestIPCom.Write(stream, second.Skip(10).ToArray());
                 Thread.Sleep(300);
-                TestIPCom.Write(stream, TestIPCom.Join(Encoding.ASCII.GetBytes("END\r\n"), codec.MakePacket("PNG:3:5:2:0602:0:00:0:p:q:r:E", 0x86EA070D)));
+                TestIPCom.Write(stream, Encoding.ASCII.GetBytes("END\r\n").Concat(codec.MakePacket("PNG:3:5:2:0602:0:00:0:p:q:r:E", 0x86EA070D)).ToArray());
                 Assert.Equal("5031 181130E00101005\x14", FReceiver.Next());
                 Assert.Equal("5124 181401R00307012\x14", FReceiver.Next());
                 Assert.Equal("5052 180602E00000000\x14", FReceiver.Next());

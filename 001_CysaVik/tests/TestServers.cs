@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -36,7 +37,7 @@ namespace CysaVik.Tests
             var client = FListener.AcceptTcpClient();
             client.ReceiveTimeout = 10000;
             var stream = client.GetStream();
-            Write(stream, Join(Encoding.ASCII.GetBytes(Version + "\r\n"), FCodec.MakePacket("LOGIN:", Key)));
+            Write(stream, Encoding.ASCII.GetBytes(Version + "\r\n").Concat(FCodec.MakePacket("LOGIN:", Key)).ToArray());
             if (AAnswer == null)
                 return client;
             Login = ReadPacket(stream);
@@ -54,14 +55,6 @@ namespace CysaVik.Tests
         public static void Write(NetworkStream AStream, byte[] AData)
         {
             AStream.Write(AData, 0, AData.Length);
-        }
-
-        public static byte[] Join(params byte[][] AParts)
-        {
-            var result = new System.Collections.Generic.List<byte>();
-            foreach (var part in AParts)
-                result.AddRange(part);
-            return result.ToArray();
         }
 
         string ReadPacket(NetworkStream AStream)

@@ -52,154 +52,152 @@ namespace CysaVik
 
     public static string IPComIP
     {
-      // Each accessor uses Monitor.Enter with lockTaken so the lock is released only if it was
-      // actually acquired, even if entering throws.
-      get { string val = ""; bool lockTaken = false;  try { Monitor.Enter(Sync, ref lockTaken); val = FIPComIP; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false;  try { Monitor.Enter(Sync, ref lockTaken); FIPComIP = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FIPComIP; } }
+      set { lock (Sync) { FIPComIP = value; } }
     }
 
     public static string IPComPort
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FIPComPort; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FIPComPort = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FIPComPort; } }
+      set { lock (Sync) { FIPComPort = value; } }
     }
 
     public static bool LocalOutputEnabled
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalOutputEnabled; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalOutputEnabled = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalOutputEnabled; } }
+      set { lock (Sync) { FLocalOutputEnabled = value; } }
     }
 
     public static bool EnableLocalCom
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FEnableLocalCom; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FEnableLocalCom = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FEnableLocalCom; } }
+      set { lock (Sync) { FEnableLocalCom = value; } }
     }
 
     public static bool EnableLocalTCP
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FEnableLocalTCP; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FEnableLocalTCP = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FEnableLocalTCP; } }
+      set { lock (Sync) { FEnableLocalTCP = value; } }
     }
 
     public static string LocalComSettings
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalComSettings; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalComSettings = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalComSettings; } }
+      set { lock (Sync) { FLocalComSettings = value; } }
     }
 
     public static bool LocalComHeartBeatEnabled
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalComHeartBeatEnabled; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalComHeartBeatEnabled = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalComHeartBeatEnabled; } }
+      set { lock (Sync) { FLocalComHeartBeatEnabled = value; } }
     }
 
     public static int LocalComHeartBeatInterval
     {
-      get { int val = 0; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalComHeartBeatInterval; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalComHeartBeatInterval = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalComHeartBeatInterval; } }
+      set { lock (Sync) { FLocalComHeartBeatInterval = value; } }
     }
 
     public static string LocalOutputTCPIp
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalOutputTCPIp; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalOutputTCPIp = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalOutputTCPIp; } }
+      set { lock (Sync) { FLocalOutputTCPIp = value; } }
     }
 
     public static bool LocalTCPHeartBeatEnabled
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalTCPHeartBeatEnabled; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalTCPHeartBeatEnabled = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalTCPHeartBeatEnabled; } }
+      set { lock (Sync) { FLocalTCPHeartBeatEnabled = value; } }
     }
 
     public static int LocalTCPHeartBeatInterval
     {
-      get { int val = 0; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalTCPHeartBeatInterval; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalTCPHeartBeatInterval = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalTCPHeartBeatInterval; } }
+      set { lock (Sync) { FLocalTCPHeartBeatInterval = value; } }
     }
 
     public static string LocalTCPPort
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FLocalTCPPort; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FLocalTCPPort = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FLocalTCPPort; } }
+      set { lock (Sync) { FLocalTCPPort = value; } }
     }
 
     public static string InputFilter
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FInputFilter; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FInputFilter = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FInputFilter; } }
+      set { lock (Sync) { FInputFilter = value; } }
     }
 
     public static bool UseDataOverride
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FUseDataOverride; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FUseDataOverride = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FUseDataOverride; } }
+      set { lock (Sync) { FUseDataOverride = value; } }
     }
 
     public static bool OverrideReceiver
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FOverrideReceiver; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FOverrideReceiver = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FOverrideReceiver; } }
+      set { lock (Sync) { FOverrideReceiver = value; } }
     }
 
     public static bool OverrideLine
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FOverrideLine; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FOverrideLine = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FOverrideLine; } }
+      set { lock (Sync) { FOverrideLine = value; } }
     }
 
     public static string OutputReceiverNr
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FOutputReceiverNr; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FOutputReceiverNr = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FOutputReceiverNr; } }
+      set { lock (Sync) { FOutputReceiverNr = value; } }
     }
 
     public static string OutputLineNr
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FOutputLineNr; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FOutputLineNr = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FOutputLineNr; } }
+      set { lock (Sync) { FOutputLineNr = value; } }
     }
 
     public static string IPComUser
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FIPComUser; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FIPComUser = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FIPComUser; } }
+      set { lock (Sync) { FIPComUser = value; } }
     }
 
     public static string IPComPassword
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FIPComPassword; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FIPComPassword = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FIPComPassword; } }
+      set { lock (Sync) { FIPComPassword = value; } }
     }
     
     public static bool SendCrLf
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FSendCrLf; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FSendCrLf = value; } finally { if (lockTaken) Monitor.Exit(Sync); } } 
+      get { lock (Sync) { return FSendCrLf; } }
+      set { lock (Sync) { FSendCrLf = value; } }
     }
 
     public static string SqlServer
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FSqlServer; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FSqlServer = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FSqlServer; } }
+      set { lock (Sync) { FSqlServer = value; } }
     }
 
     public static string SqlUser
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FSqlUser; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FSqlUser = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FSqlUser; } }
+      set { lock (Sync) { FSqlUser = value; } }
     }
 
     public static string SqlPass
     {
-      get { string val = ""; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FSqlPass; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FSqlPass = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FSqlPass; } }
+      set { lock (Sync) { FSqlPass = value; } }
     }
 
     public static bool SendSignal
     {
-      get { bool val = false; bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); val = FSendSignal; } finally { if (lockTaken) Monitor.Exit(Sync); } return val; }
-      set { bool lockTaken = false; try { Monitor.Enter(Sync, ref lockTaken); FSendSignal = value; } finally { if (lockTaken) Monitor.Exit(Sync); } }
+      get { lock (Sync) { return FSendSignal; } }
+      set { lock (Sync) { FSendSignal = value; } }
     }
 
     public static void Load()
@@ -212,9 +210,9 @@ namespace CysaVik
         string path = @"Software\DRABEBEXOutput";
         // This first open is only a probe for whether the native key exists. It is disposed at
         // once and the key is reopened below.
-        using (RegistryKey version = rk.OpenSubKey(path))
+        using (RegistryKey nativeKey = rk.OpenSubKey(path))
         {
-          if (version == null)
+          if (nativeKey == null)
           {
             // Falls back to the 32-bit view path. If neither key exists, subKey below is null and
             // the built-in defaults stay in place.
@@ -222,7 +220,7 @@ namespace CysaVik
           }
           else
           {
-            version.Close();
+            nativeKey.Close();
           }
         }
         using (RegistryKey subKey = rk.OpenSubKey(path))

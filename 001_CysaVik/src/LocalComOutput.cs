@@ -103,12 +103,10 @@ namespace CysaVik
         public bool HasError
         {
             get {
-                bool res = false;
                 lock (Sync)
                 {
-                    res = FHasError;
+                    return FHasError;
                 }
-                return res;
             }
             internal set { FHasError = value; }
         }
@@ -116,12 +114,10 @@ namespace CysaVik
         public int Error
         {
             get {
-                int res = 0;
                 lock (Sync)
                 {
-                    res = FError;
+                    return FError;
                 }
-                return res;
             }
             internal set { FError = value; }
         }
@@ -144,12 +140,10 @@ namespace CysaVik
         {
             get
             {
-                String res = "";
                 lock (Sync)
                 {
-                    res = FHeartBeat;
+                    return FHeartBeat;
                 }
-                return res;
             }
             set
             {
@@ -167,10 +161,10 @@ namespace CysaVik
             SendHeartbeat = false;
             // Interval in seconds; ComRun reads it once on start, so later changes need a restart.
             HeartBeatInterval = 30; // kas 30 sekundziu bus iplaukiantis heartbeatas, jei reikes
-            char FCommonSyncSymbol = '\x14';
+            char syncSymbol = '\x14';
             // Fixed-width heartbeat frame; Start overwrites characters 1-2 with the receiver
             // number and character 3 with the line number.
-            FHeartBeat = "1000           @    " + FCommonSyncSymbol;
+            FHeartBeat = "1000           @    " + syncSymbol;
 
             FBuffer = new Queue<string>();
         }
@@ -355,8 +349,8 @@ namespace CysaVik
                 return;
             }
 
-            int tmpInt = 0;
-            if (!Int32.TryParse(Baud, out tmpInt))
+            int baudRate = 0;
+            if (!Int32.TryParse(Baud, out baudRate))
             {
                 DoLog("Klaida startuojant. Neteisingas COM greitis: " + Baud);
                 SetError(true, 9);
@@ -390,7 +384,7 @@ namespace CysaVik
             // FActive is set before the worker starts so its loop runs at least once.
             FActive = true;
             FAcksToSkip = 0;
-            FPort = new SerialPort(Port, tmpInt, par, databits, stopbits);
+            FPort = new SerialPort(Port, baudRate, par, databits, stopbits);
             FPort.Handshake = Handshake.None;
             if (FlowControl == "Software")
                 FPort.Handshake = Handshake.XOnXOff;
@@ -533,12 +527,10 @@ namespace CysaVik
         /// <returns></returns>
         public int GetBufferSize()
         {
-            int result = 0;
             lock (Sync)
             {
-                result = FBuffer.Count;
+                return FBuffer.Count;
             }
-            return result;
         }
 
         #region Send thread and process methods
@@ -548,7 +540,7 @@ namespace CysaVik
         {
             // Heartbeats are sent only when the queue is empty and nothing was written for the
             // whole interval.
-            TimeSpan ts = TimeSpan.FromSeconds(HeartBeatInterval);
+            TimeSpan heartbeatDuration = TimeSpan.FromSeconds(HeartBeatInterval);
             while (FActive)
             {
                 // An open failure is retried on each pass; the write below then throws and sets
@@ -587,7 +579,7 @@ namespace CysaVik
                         }
                         else
                         {
-                            if (SendHeartbeat && DateTime.Now - FLastMessageSent >= ts)
+                            if (SendHeartbeat && DateTime.Now - FLastMessageSent >= heartbeatDuration)
                             {
                                 byte[] data = ASCIIEncoding.ASCII.GetBytes(HeartBeat);
                                 FPort.Write(data, 0, data.Length);

@@ -127,7 +127,7 @@ namespace CysaVik
             // The configuration errors 13-15, which Start checks again below, and the connect
             // timeout 16 are cleared on restart. Any other error code still set here makes the
             // HasError check below abort the start.
-            if (FError >= 13 && FError <= 16)
+            if (FError >= SC_TCP__NO_RECEIVER_NUMBER && FError <= SC_TCP__TIMEOUT_CONNECTING)
             {
                 SetError(false, 0);
             }
@@ -139,7 +139,7 @@ namespace CysaVik
             ushort port;
             if (!ushort.TryParse(Settings.LocalTCPPort, out port))
             {
-                SetError(true, 15);
+                SetError(true, SC_TCP__IP_OR_PORT_NUMBER_INVALID);
                 DoLog("Negalima startuoti išėjimo, kadangi yra klaidų. Paskutinės klaidos kodas: " + Error);
                 return;
             }
@@ -229,12 +229,10 @@ namespace CysaVik
 
         public int GetBufferSize()
         {
-            int result = 0;
             lock (Sync)
             {
-                result = FBuffer.Count;
+                return FBuffer.Count;
             }
-            return result;
         }
 
         void TcpRun()

@@ -223,7 +223,7 @@ namespace CysaVik
 
 
                 //Ar egzistuoja reikiama DB?
-                Boolean db_exists = false;
+                Boolean not_found = false;
 
                 using (SqlCommand db_cmd = new SqlCommand("SELECT [name] FROM sys.databases WHERE [name] = 'IPCom_signal_store'", dbConnection))
                 {
@@ -232,7 +232,7 @@ namespace CysaVik
                         object res = db_cmd.ExecuteScalar();
                         // The flag is true when no row came back, so it marks the database as
                         // missing and drives its creation.
-                        db_exists = (res == null);
+                        not_found = (res == null);
                     }
                     catch (Exception exp)
                     {
@@ -243,12 +243,12 @@ namespace CysaVik
                     }
                 }
 
-                if ((db_exists) && (!CreateDatabase()))
+                if ((not_found) && (!CreateDatabase()))
                     return false;
 
 
                 //Ar egzistuoja eilučių lentelė?
-                db_exists = false;
+                not_found = false;
 
                 using (SqlCommand db_cmd = new SqlCommand("SELECT [name] FROM [IPCom_signal_store].sys.tables WHERE [name] = 'signal_levels'", dbConnection))
                 {
@@ -256,7 +256,7 @@ namespace CysaVik
                     {
                         object res = db_cmd.ExecuteScalar();
                         // As above, true means the table was not found.
-                        db_exists = (res == null);
+                        not_found = (res == null);
                     }
                     catch (Exception exp)
                     {
@@ -267,7 +267,7 @@ namespace CysaVik
                     }
                 }
 
-                if ((db_exists) && (!CreateSignalsTable()))
+                if ((not_found) && (!CreateSignalsTable()))
                     return false;
 
                 // Switches only after creation, so the bulk insert writes unqualified

@@ -140,23 +140,21 @@ namespace CysaVik
 
             //Visada priimt, jei priimt likes nepanaudotas - nutraukt užklausą.
             //1. Ar jau priimtas
-            Boolean tcp_listener_taken = false;
+            Boolean client_taken = false;
 
             lock (Sync)
             {
                 if (FClient != null)
                 {
-                    tcp_listener_taken = true;
+                    client_taken = true;
                 }
             }
 
-            if (!tcp_listener_taken)
+            if (!client_taken)
             {
                 // The greeting is sent before the first read, so the client sees the version
                 // string first.
                 FClient = FServer.EndAcceptTcpClient(ar);
-
-                String remote_IP = FClient.Client.RemoteEndPoint.ToString();
 
                 Write("DRABEBEXOutput=2.0");
 

@@ -80,14 +80,14 @@ namespace CysaVik
             DoLog("Startuojama...");
 
             IP = Settings.IPComIP;
-            UInt16 P = 0;
-            if (!UInt16.TryParse(Settings.IPComPort, out P))
+            UInt16 port = 0;
+            if (!UInt16.TryParse(Settings.IPComPort, out port))
             {
                 SetError(true, 21);
                 DoLog("Negalima startuoti kadangi neteisingas prievadas. Paskutinės klaidos kodas: " + Error);
                 return;
             }
-            Port = P;
+            Port = port;
 
             FActive = true;
 
@@ -499,10 +499,7 @@ namespace CysaVik
         /// <param name="AMessage"></param>
         private static void Send(String AMessage)
         {
-            if (!FActive)
-            {
-            }
-            else
+            if (FActive)
             {
                 lock (Sync)
                 {
@@ -572,7 +569,7 @@ namespace CysaVik
 
             // The server's CONTROL version must be at or below this assembly's version on the
             // first three parts, checked in order from major.
-            string targetVersion = vers[1].Substring("CONTROL:".Length).TrimEnd(new char[] { });
+            string targetVersion = vers[1].Substring("CONTROL:".Length).TrimEnd();
             String[] targetVrsParts = targetVersion.Split('.');
 
             // palyginam versijas, tam padarom nuosekliai su kiekvieno apskaičiavimo daliniu rezultatu.

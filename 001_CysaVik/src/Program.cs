@@ -32,22 +32,22 @@ namespace CysaVik
             Logger.DoLog("", "");
             // OnStart and OnStop are protected, so reflection is used to call them on the service
             // instance.
-            var m = typeof(ServiceBase).GetMethod("OnStart", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var onStart = typeof(ServiceBase).GetMethod("OnStart", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             Logger.DoLog("", "Startuojamas servisas... ");
-            m.Invoke(servicesToRun[0], new object[] { new string[] { } });
+            onStart.Invoke(servicesToRun[0], new object[] { new string[] { } });
             Logger.DoLog("", "OK");
 
             // Loop until "q" is entered or the input ends
-            string res;
+            string line;
             do
             {
-                res = Console.ReadLine();
-            } while (res != "q" && res != null);
+                line = Console.ReadLine();
+            } while (line != "q" && line != null);
 
             // Stop services
-            var m2 = typeof(ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var onStop = typeof(ServiceBase).GetMethod("OnStop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             Logger.DoLog("", "Stabdomas servisas... ");
-            m2.Invoke(servicesToRun[0], null);
+            onStop.Invoke(servicesToRun[0], null);
             Logger.DoLog("", "OK");
 
             Logger.DoLog("", "Darbas baigtas.");

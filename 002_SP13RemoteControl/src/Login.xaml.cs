@@ -15,7 +15,7 @@ namespace SP13RemoteControl
         public static extern int _fpreset();
 
         private bool close = false;
-        private string ipAdress = "";
+        private string ipAddress = "";
         private string userName = "";
         private string password = "";
 
@@ -57,7 +57,7 @@ namespace SP13RemoteControl
         
         private void btnLogin_Click(object sender, RoutedEventArgs e)
         {
-            ipAdress = txbIpAddress.Text;
+            ipAddress = txbIpAddress.Text;
             userName = txbUserName.Text;
             password = txbPassword.Password;
             this.Hide();
@@ -80,7 +80,7 @@ namespace SP13RemoteControl
         }
 
         public bool getClose { get { return close; } }
-        public string getIpAddress { get { return ipAdress; } }
+        public string getIpAddress { get { return ipAddress; } }
         public string getUserName { get { return userName; } }
         public string getPassword { get { return password; } }
         public Login getThis { get { return this; } }

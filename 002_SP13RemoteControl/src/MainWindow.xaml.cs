@@ -198,7 +198,6 @@ namespace SP13RemoteControl
                 if (!cell.IsSelected)
                     cell.IsSelected = true;
             }
-            List<Zones> zonesList = mainWindowData.ZonesList;
         }
 
         private void OnChecked(object sender, RoutedEventArgs e)

@@ -306,9 +306,7 @@ namespace SP13RemoteControl
             {
                 return;
             }
-            // rights is never used; this split only checks that there are more than 5 ';' fields.
-            string rights = values[5];
-
+            // This split only checks that there are more than 5 ';' fields.
             values = receivedCommand.Split(new[] {':',',',';'});
             if (values.Length <= 13)
             {
@@ -397,7 +395,7 @@ namespace SP13RemoteControl
             // stream begins always with pre-amble: DATA;OBJECT_ID=169;OBJECT_UID=69053D5300210035;EVENT_ID=151;EVENT_UID=0A55384E0000B039;COMMAND=IS_CONNECTED;VALUE=YES
             var values = receivedCommand.Split(';');
 
-            long nr = 0;
+            long objectUId = 0;
             uint objectId = 0;
             foreach (var value in values) // search for objectID and objectUID
             {
@@ -405,18 +403,18 @@ namespace SP13RemoteControl
                 {
                     // Remove(0, 10) strips "OBJECT_ID=" and Remove(0, 11) strips "OBJECT_UID=".
                     // Both parse as hex, and a failed parse leaves the value at 0.
-                    bool result = uint.TryParse(value.Remove(0, 10), NumberStyles.HexNumber,
+                    uint.TryParse(value.Remove(0, 10), NumberStyles.HexNumber,
                         null, out objectId);
                 }
                 if (value.Contains("OBJECT_UID"))
                 {
-                    bool result = long.TryParse(value.Remove(0, 11), NumberStyles.HexNumber,
-                        null, out nr);
+                    long.TryParse(value.Remove(0, 11), NumberStyles.HexNumber,
+                        null, out objectUId);
                 }
             }
             // With &&, a reply is dropped only when both the ID and the UID differ; one match is
             // enough to process it.
-            if (objectId != RunSP13RemoteControl.getObjectId && nr != RunSP13RemoteControl.getObjectUId )
+            if (objectId != RunSP13RemoteControl.getObjectId && objectUId != RunSP13RemoteControl.getObjectUId )
             {
                 return;
             }
@@ -432,17 +430,17 @@ namespace SP13RemoteControl
                         {
                             connectionLost = true;
                             // retry login with stored user/pass
-                            byte[] IpAddress = System.Text.Encoding.ASCII.GetBytes(RunSP13RemoteControl.getIpAddress);
-                            RunSP13RemoteControl.InitializeConnection(IpAddress, 30003);
-                            string str = string.Format("USER:{0},PASS:{1}", RunSP13RemoteControl.getUserName, RunSP13RemoteControl.getPassword);
-                            RunSP13RemoteControl.SendStringPacket("LOG_ON", str);
+                            byte[] ipAddressBytes = System.Text.Encoding.ASCII.GetBytes(RunSP13RemoteControl.getIpAddress);
+                            RunSP13RemoteControl.InitializeConnection(ipAddressBytes, 30003);
+                            string logInStr = string.Format("USER:{0},PASS:{1}", RunSP13RemoteControl.getUserName, RunSP13RemoteControl.getPassword);
+                            RunSP13RemoteControl.SendStringPacket("LOG_ON", logInStr);
                         }
                         else // retry login failed so request login info from user
                         {
                             // The login prompt is started on its own thread, so the receive path
                             // is not held up waiting for the user.
-                            Thread check = new Thread(() => RunSP13RemoteControl.newLogin());
-                            check.Start();
+                            Thread loginThread = new Thread(() => RunSP13RemoteControl.newLogin());
+                            loginThread.Start();
                         }
                     }
                 }

@@ -62,12 +62,12 @@ namespace SP13RemoteControl
             
 
             string crc16_str = String.Format("{0:x2}", crc16);
-            string crc16_2 = "";
-            for (int myVar3 = crc16_str.Length; myVar3 < 4; myVar3++)
+            string zeroPadding = "";
+            for (int i = crc16_str.Length; i < 4; i++)
             {
-                crc16_2 = crc16_2 + 0;
+                zeroPadding = zeroPadding + 0;
             }
-            crc16_str = crc16_2 + crc16_str;
+            crc16_str = zeroPadding + crc16_str;
             stringPacket = stringPacket + "CRC16=" + crc16_str;
             byte[] stringPacketBytes = Encoding.ASCII.GetBytes(stringPacket);
             UInt16 stringPacketLen = Convert.ToUInt16(stringPacketBytes.Length);
@@ -163,8 +163,7 @@ namespace SP13RemoteControl
 
             while(!refresh.getLoginSucceeded)
             {
-                string ipAddressStr = ipAddress; 
-                byte[] ipAddressBytes = Encoding.ASCII.GetBytes(ipAddressStr);
+                byte[] ipAddressBytes = Encoding.ASCII.GetBytes(ipAddress);
                 InitializeConnection(ipAddressBytes, 30003);
                 eSend = eSender;
                 BindOnReceiveRemoteControl(eSend);
@@ -238,8 +237,7 @@ namespace SP13RemoteControl
 
             while (refresh.getConnectionLost)
             {
-                string ipAddressStr = getIpAddress;
-                byte[] ipAddressBytes = Encoding.ASCII.GetBytes(ipAddressStr);
+                byte[] ipAddressBytes = Encoding.ASCII.GetBytes(getIpAddress);
                 InitializeConnection(ipAddressBytes, 30003);
                 Thread.Sleep(500);
 

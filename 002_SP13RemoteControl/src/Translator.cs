@@ -251,30 +251,30 @@ namespace SP13RemoteControl
         {
             Type type = col.GetType();
             // A DataGridColumn has no Name property of its own, so a column type without one is
-            // skipped when PropId is null.
-            PropertyInfo PropId = type.GetProperty("Name");
-            PropertyInfo Header = type.GetProperty("Header");
+            // skipped when nameProperty is null.
+            PropertyInfo nameProperty = type.GetProperty("Name");
+            PropertyInfo headerProperty = type.GetProperty("Header");
 
-            if (PropId == null || Header == null)
+            if (nameProperty == null || headerProperty == null)
                 return;
 
             // Throws if the Name property is there but holds null.
-            string Name = PropId.GetValue(col, null).ToString();
+            string name = nameProperty.GetValue(col, null).ToString();
 
             // Unlike controls, a name of exactly 3 characters passes this check and is looked up
             // with an empty key.
-            if (string.IsNullOrEmpty(Name) || Name.Length < 3)
+            if (string.IsNullOrEmpty(name) || name.Length < 3)
                 return;
 
-            string controlName = "Key = '" + Name.Substring(3) + "'";    // remove indicator of object from controlname
+            string controlName = "Key = '" + name.Substring(3) + "'";    // remove indicator of object from controlname
             DataRow[] dr = dt.Select(controlName);
             // A missing row or an empty (DBNull) cell shows the "?name?" marker.
             if (dr.Length == 0 || dr[0][language + "_T"] == DBNull.Value)
             {
-                Header.SetValue(col, "?" + Name + "?", null);
+                headerProperty.SetValue(col, "?" + name + "?", null);
             }
             else
-                Header.SetValue(col, dr[0][language + "_T"], null);
+                headerProperty.SetValue(col, dr[0][language + "_T"], null);
         }
 
         public static DataTable get_dt
@@ -287,18 +287,17 @@ namespace SP13RemoteControl
         /// </summary>
         public static string getTranslateValue(string language, string controlName)
         {
-            var dtObject = get_dt;
-            string translateColName = "";
-            for (int i = 0; i < dtObject.Rows.Count; i++)
+            string translation = "";
+            for (int i = 0; i < dt.Rows.Count; i++)
             {
-                var ctrl = (string)dtObject.Rows[i][0];
+                var ctrl = (string)dt.Rows[i][0];
                 if (ctrl == controlName)
                 {
                     string l = language + "_T";
-                    translateColName = (string)dtObject.Rows[i][l];
+                    translation = (string)dt.Rows[i][l];
                 }
             }
-            return translateColName;
+            return translation;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace CysaVik
     {
         public static int GetHexVal(char AHex)
         {
-            int val = (int)AHex;
+            int val = AHex;
             // '0'-'9' give 48-57, 'A'-'F' give 65-70 and 'a'-'f' give 97-102.
             return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
         }
